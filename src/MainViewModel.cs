@@ -993,6 +993,7 @@ namespace CompareRegistry.ViewModels
             finally
             {
                 tcs.TrySetResult(false);
+                IsBusy = false;
 
                 if (target == File1)
                     IsFile1Loading = false;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CompareRegistry
+{
+    public partial class App : Application
+    {
+    }
+}

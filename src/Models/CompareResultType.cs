@@ -1,0 +1,9 @@
+namespace CompareRegistry.Models
+{
+    public enum CompareResultType
+    {
+        None,
+        Same,
+        Diff
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace CompareRegistry.Views
+{
+    public partial class HelpWindow : Window
+    {
+        public HelpWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}

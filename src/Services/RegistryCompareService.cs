@@ -12,8 +12,9 @@ namespace CompareRegistry.Services
             var file2ByName = new Dictionary<(string, string), Queue<RegistryEntry>>();
             foreach (var entry in file2)
             {
-                if (!file2ByName.TryGetValue(NameOf(entry), out var queue))
-                    file2ByName[NameOf(entry)] = queue = new Queue<RegistryEntry>();
+                var name = NameOf(entry);
+                if (!file2ByName.TryGetValue(name, out var queue))
+                    file2ByName[name] = queue = new Queue<RegistryEntry>();
                 queue.Enqueue(entry);
             }
 

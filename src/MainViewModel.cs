@@ -279,10 +279,10 @@ namespace CompareRegistry.ViewModels
                 // matching both sides of 3 rows shows "x / 6". The full collection is searched,
                 // not the filtered view.
                 bool addedAsFile1Hit =
-                    (row.File1?.RootKey?.ToLower().Contains(needle) == true) ||
-                    (row.File1?.Name?.ToLower().Contains(needle) == true) ||
-                    (row.File1?.Type?.ToLower().Contains(needle) == true) ||
-                    (row.File1?.Data?.ToLower().Contains(needle) == true);
+                    (row.File1?.RootKey?.ToLowerInvariant().Contains(needle) == true) ||
+                    (row.File1?.Name?.ToLowerInvariant().Contains(needle) == true) ||
+                    (row.File1?.Type?.ToLowerInvariant().Contains(needle) == true) ||
+                    (row.File1?.Data?.ToLowerInvariant().Contains(needle) == true);
 
                 if (addedAsFile1Hit)
                 {
@@ -294,10 +294,10 @@ namespace CompareRegistry.ViewModels
                 }
 
                 bool addedAsFile2Hit =
-                    (row.File2?.RootKey?.ToLower().Contains(needle) == true) ||
-                    (row.File2?.Name?.ToLower().Contains(needle) == true) ||
-                    (row.File2?.Type?.ToLower().Contains(needle) == true) ||
-                    (row.File2?.Data?.ToLower().Contains(needle) == true);
+                    (row.File2?.RootKey?.ToLowerInvariant().Contains(needle) == true) ||
+                    (row.File2?.Name?.ToLowerInvariant().Contains(needle) == true) ||
+                    (row.File2?.Type?.ToLowerInvariant().Contains(needle) == true) ||
+                    (row.File2?.Data?.ToLowerInvariant().Contains(needle) == true);
 
                 if (addedAsFile2Hit)
                 {
@@ -669,8 +669,9 @@ namespace CompareRegistry.ViewModels
                 tcs.TrySetCanceled();
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Warning($"Uploading failed: {dlg.FileName} ({ex.Message})");
                 tcs.TrySetResult(false);
             }
             finally
@@ -800,6 +801,10 @@ namespace CompareRegistry.ViewModels
             catch (OperationCanceledException)
             {
                 // sessiz
+            }
+            catch (Exception ex)
+            {
+                _logger.Warning($"Comparison failed: {ex.Message}");
             }
             finally
             {
@@ -986,8 +991,9 @@ namespace CompareRegistry.ViewModels
             {
                 tcs.TrySetCanceled();
             }
-            catch
+            catch (Exception ex)
             {
+                _logger.Warning($"Uploading failed: {path} ({ex.Message})");
                 tcs.TrySetResult(false);
             }
             finally
@@ -1141,6 +1147,7 @@ namespace CompareRegistry.ViewModels
         {
             // Filter reset
             _activeFilter = CompareFilter.All;
+            OnPropertyChanged(nameof(CurrentFilter));
 
             // Active match selection reset
             ActiveSearchRow = null;
@@ -1166,6 +1173,7 @@ namespace CompareRegistry.ViewModels
         private void ResetFilterToShowAll()
         {
             _activeFilter = CompareFilter.All;
+            OnPropertyChanged(nameof(CurrentFilter));
             CompareResultsView?.Refresh();
         }
     }

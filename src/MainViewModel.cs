@@ -790,8 +790,7 @@ namespace CompareRegistry.ViewModels
                 int diffCount = mergedResults.Count(r => r.DisplayResult == "Diff");
                 int sameCount = mergedResults.Count(r => r.DisplayResult == "Same");
 
-                var UICompareLogger = _logger;
-                UICompareLogger.Info($"Comparison finished in {sw.Elapsed.TotalSeconds:F1}s. {diffCount} differences, {sameCount} identical.");
+                _logger.Info($"Comparison finished in {sw.Elapsed.TotalSeconds:F1}s. {diffCount} differences, {sameCount} identical.");
                 RebuildSearchMatches();
 
                 CompareResultsView.Refresh();

@@ -414,13 +414,13 @@ namespace CompareRegistry.ViewModels
             }
 
             _searchIndex = next;
-            var hitt = _searchMatches[_searchIndex];
+            var hit = _searchMatches[_searchIndex];
 
-            ActiveSearchRow = hitt.Row;
-            ActiveSearchIsFile1 = hitt.IsFile1;
+            ActiveSearchRow = hit.Row;
+            ActiveSearchIsFile1 = hit.IsFile1;
             OnPropertyChanged(nameof(MatchDisplay));
 
-            SelectRow(hitt.Row);
+            SelectRow(hit.Row);
         }
         private void ClearSearch()
         {

@@ -640,7 +640,6 @@ namespace CompareRegistry.ViewModels
                     await _file1LoadTask;
                 else
                     await _file2LoadTask;
-                // ---- İKİ DOSYA VARSA KARŞILAŞTIR ----
                 if (token.IsCancellationRequested)
                     return;
                 if (File1.HasData && File2.HasData)
@@ -799,7 +798,7 @@ namespace CompareRegistry.ViewModels
             }
             catch (OperationCanceledException)
             {
-                // sessiz
+                // A cancelled compare is silent.
             }
             catch (Exception ex)
             {
@@ -1079,7 +1078,7 @@ namespace CompareRegistry.ViewModels
             // Clearing in place keeps the existing view and its filter.
             CompareResults.Clear();
 
-            // Filtreyi sıfırla
+            // Filter reset
             _activeFilter = CompareFilter.All;
             OnPropertyChanged(nameof(CurrentFilter));
 
@@ -1092,7 +1091,7 @@ namespace CompareRegistry.ViewModels
             _matchCount = 0;
             HasSearchMatches = false;
 
-            // Binding tetikle
+            // Binding refresh
             OnPropertyChanged(nameof(SearchText));
             OnPropertyChanged(nameof(MatchDisplay));
 
